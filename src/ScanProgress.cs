@@ -1,0 +1,4 @@
+namespace Finder;
+
+/// <summary>Coarse scanner events for the progress UI.</summary>
+internal sealed record ScanProgress(string Message, long Files, int Remaining);
