@@ -7,6 +7,10 @@ using System.Windows;
 using System.Windows.Documents;
 using WinForms = System.Windows.Forms;
 
+// Native libraries (kernel32, winsqlite3) load only from System32, never from the working or
+// application folder.
+[assembly: DefaultDllImportSearchPaths(DllImportSearchPath.System32)]
+
 namespace Finder;
 
 static class Program
