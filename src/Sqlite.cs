@@ -19,9 +19,10 @@ internal sealed class Sqlite:IDisposable{
  private static byte[] Utf(string s)=>Encoding.UTF8.GetBytes(s+"\0");
  /// <summary>
  /// Flags open read-write, create if absent, with full mutex. The busy timeout lets a second writer
- /// wait up to 10 seconds instead of failing at once.
+ /// wait up to 10 seconds instead of failing at once. SQLite hands back a handle even when the open
+ /// fails, so any failure here closes it before rethrowing.
  /// </summary>
- public Sqlite(string path){ if(sqlite3_open_v2(Utf(path),out db,0x06|0x00010000,nint.Zero)!=0) throw new IOException("Cannot open local file index."); sqlite3_busy_timeout(db,10000); Query("PRAGMA secure_delete=ON"); }
+ public Sqlite(string path){ try{ if(sqlite3_open_v2(Utf(path),out db,0x06|0x00010000,nint.Zero)!=0) throw new IOException("Cannot open local file index."); sqlite3_busy_timeout(db,10000); Query("PRAGMA secure_delete=ON"); } catch{ Dispose(); throw; } }
  public List<string[]> Query(string sql,params string[] args){
   // Length -1 makes SQLite read up to the null terminator that Utf appends.
   if(sqlite3_prepare_v2(db,Utf(sql),-1,out var stmt,nint.Zero)!=0) throw new IOException(Marshal.PtrToStringUTF8(sqlite3_errmsg(db))!);
