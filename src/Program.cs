@@ -1,11 +1,8 @@
-using Microsoft.Win32;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Documents;
-using WinForms = System.Windows.Forms;
 
 // Native libraries (kernel32, winsqlite3) load only from System32, never from the working or
 // application folder.

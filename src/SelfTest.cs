@@ -1,9 +1,6 @@
-using Microsoft.Win32;
-using System.Data;
 using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 
 namespace Finder;
 
