@@ -99,28 +99,28 @@ static class SelfTest
             var result = scanner.Run(store.Locations(), progress, CancellationToken.None);
             Check(result.Issues == 0 && !result.Cancelled, "Initial scan completes");
             var rootLocation = store.Locations().Single(l => l.LastRoot == folder);
-            var driveFiles = store.Browse(rootLocation.Id, null, CancellationToken.None).Item1;
+            var driveFiles = store.Browse(rootLocation.Id, null, CancellationToken.None).rows;
             // The root holds two files and two folders, "sub" and "Empty folder", so four rows,
             // two of them folders.
             Check(driveFiles.Count == 4 && driveFiles.Count(r => r.IsFolder) == 2, "Drive view shows immediate files and folders, including empty folders");
             Check(driveFiles.Any(r => r.Name == "Empty folder" && !r.Name.Contains('\\')), "Folder copy name excludes path");
             var subFolder = driveFiles.Single(r => r.Name == "sub");
-            var subFiles = store.Browse(rootLocation.Id, subFolder.Relative, CancellationToken.None).Item1;
+            var subFiles = store.Browse(rootLocation.Id, subFolder.Relative, CancellationToken.None).rows;
             Check(subFiles.Single().Name == "Report_2023.pdf", "Folder navigation shows its indexed contents");
-            var rows = store.Search("report", false, null, "", null, CancellationToken.None).Item1;
+            var rows = store.Search("report", false, null, "", null, CancellationToken.None).rows;
             // "sub" is indexed both on its own and inside "folder"; each file must still appear
             // once.
             Check(rows.Count == 2, "Overlapping roots deduplicated");
             Check(rows.All(x => File.Exists(x.FullPath)), "Paths resolve using stable volume identity");
-            Check(store.Search("report", false, store.Locations().Single(l => l.Relative.EndsWith("sub")).Id, "", null, CancellationToken.None).Item1.Count == 1, "Selected-folder scope");
-            Check(store.Search("report", false, null, "txt", null, CancellationToken.None).Item1.Count == 0, "Extension filter");
-            Check(store.Search("Budget_100%", false, null, "", null, CancellationToken.None).Item1.Count == 1, "Literal matching through SQLite");
-            Check(store.Search("report", false, null, "", DateTime.Today.AddDays(1), CancellationToken.None).Item1.Count == 0, "Modified-date filter");
+            Check(store.Search("report", false, store.Locations().Single(l => l.Relative.EndsWith("sub")).Id, "", null, CancellationToken.None).rows.Count == 1, "Selected-folder scope");
+            Check(store.Search("report", false, null, "txt", null, CancellationToken.None).rows.Count == 0, "Extension filter");
+            Check(store.Search("Budget_100%", false, null, "", null, CancellationToken.None).rows.Count == 1, "Literal matching through SQLite");
+            Check(store.Search("report", false, null, "", DateTime.Today.AddDays(1), CancellationToken.None).rows.Count == 0, "Modified-date filter");
             File.Move(Path.Combine(folder, "Report_2024.pdf"), Path.Combine(folder, "Renamed_Report.pdf"));
             File.Delete(Path.Combine(sub, "Report_2023.pdf"));
             File.WriteAllText(Path.Combine(sub, "Added_Report.pdf"), "longer fixture");
             scanner.Run(store.Locations(), progress, CancellationToken.None);
-            rows = store.Search("report", false, null, "", null, CancellationToken.None).Item1;
+            rows = store.Search("report", false, null, "", null, CancellationToken.None).rows;
             Check(rows.Count == 2 && rows.Any(f => f.Name == "Renamed_Report.pdf") && rows.Any(f => f.Name == "Added_Report.pdf"), "Refresh additions, renames, deletions");
             // "longer fixture" is 14 UTF-8 bytes, so the stored size is 14.
             Check(rows.Single(f => f.Name == "Added_Report.pdf").Bytes == 14, "Metadata saved");
@@ -129,16 +129,16 @@ static class SelfTest
             scanner.Run(store.Locations(), progress, CancellationToken.None);
             // After "sub" is deleted and its location removed, only Report_2023's replacement is
             // gone and one report remains.
-            Check(store.Search("report", false, null, "", null, CancellationToken.None).Item1.Count == 1, "Deleted subdirectory reconciled");
+            Check(store.Search("report", false, null, "", null, CancellationToken.None).rows.Count == 1, "Deleted subdirectory reconciled");
             using (var cancellation = new CancellationTokenSource())
             {
                 cancellation.Cancel();
                 // The token is cancelled before Run starts, so the scan must stop at once and
                 // leave the saved rows intact.
                 result = scanner.Run(store.Locations(), progress, cancellation.Token);
-                Check(result.Cancelled && store.Search("report", false, null, "", null, CancellationToken.None).Item1.Count == 1, "Cancellation preserves saved index");
+                Check(result.Cancelled && store.Search("report", false, null, "", null, CancellationToken.None).rows.Count == 1, "Cancellation preserves saved index");
             }
-            var volume = store.Locations()[0].Volume!;
+            var volume = store.Locations()[0].Volume;
             using (var db = store.Open())
             {
                 // An all-zero volume GUID is used so that no mounted volume has it and the
@@ -148,16 +148,16 @@ static class SelfTest
                 db.Query("UPDATE directories SET volume=?", @"\\?\Volume{00000000-0000-0000-0000-000000000000}\");
             }
             result = scanner.Run(store.Locations(), progress, CancellationToken.None);
-            rows = store.Search("report", false, null, "", null, CancellationToken.None).Item1;
+            rows = store.Search("report", false, null, "", null, CancellationToken.None).rows;
             // Offline rows stay searchable but are marked not online.
             Check(result.Offline == 1 && rows.Count == 1 && !rows[0].Online, "Disconnected volume preserves unavailable results");
-            var offlineBrowse = store.Browse(rootLocation.Id, null, CancellationToken.None).Item1;
+            var offlineBrowse = store.Browse(rootLocation.Id, null, CancellationToken.None).rows;
             Check(offlineBrowse.Any(r => r.IsFolder) && offlineBrowse.All(r => !r.Online), "Offline folder browsing uses saved listings");
             // The real volume is restored before checking integrity so later steps see an online
             // location.
             using (var db = store.Open()) { db.Query("UPDATE locations SET volume=?", volume); db.Query("UPDATE files SET volume=?", volume); db.Query("UPDATE directories SET volume=?", volume); Check(db.Query("PRAGMA integrity_check")[0][0] == "ok", "SQLite integrity"); }
             var restarted = new IndexStore(store.DirectoryPath);
-            Check(restarted.Search("report", false, null, "", null, CancellationToken.None).Item1.Count == 1, "Index persists across restart");
+            Check(restarted.Search("report", false, null, "", null, CancellationToken.None).rows.Count == 1, "Index persists across restart");
             Check(!Directory.GetFiles(folder, "*.sqlite", SearchOption.AllDirectories).Any(), "No index written to searched folder");
             var location = restarted.Locations().Single();
             restarted.Remove(location.Id);
@@ -175,7 +175,7 @@ static class SelfTest
             scanner.Run(restarted.Locations(), progress, CancellationToken.None);
             restarted.ClearIndex();
             // ClearIndex erases records only; the location and the file on disk must survive.
-            Check(restarted.Locations().Count == 1 && restarted.Search("report", false, null, "", null, CancellationToken.None).Item1.Count == 0 && File.Exists(Path.Combine(folder, "Renamed_Report.pdf")), "Clear index keeps configured roots and actual files while erasing records");
+            Check(restarted.Locations().Count == 1 && restarted.Search("report", false, null, "", null, CancellationToken.None).rows.Count == 0 && File.Exists(Path.Combine(folder, "Renamed_Report.pdf")), "Clear index keeps configured roots and actual files while erasing records");
             lines.Add("All checks passed. Fixtures retained at: " + workspace);
             // Results are written next to the run folders, not inside one, so every run overwrites
             // the same test-results.txt.
@@ -194,6 +194,6 @@ static class SelfTest
     {
         public string? Value;
         public string? Read() => Value;
-        public void Write(string command) => Value = command;
+        public void Write(string? command) => Value = command;
     }
 }
