@@ -29,7 +29,7 @@ internal static class UiSelfTest
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         var window = new MainWindow(index);
         app.MainWindow = window;
-        var results = new System.Collections.Generic.List<string>();
+        var results = new List<string>();
         // Stays 1 unless every check completes; an exception or an unhandled dispatcher error
         // leaves it failing.
         int exitCode = 1;
@@ -68,7 +68,7 @@ internal static class UiSelfTest
 
                 window.LocationList.SelectedIndex = 1; // Combined: one child folder row and two files.
                 await WaitFor(() => window.ResultsGrid.Items.Count == 3);
-                Check(System.Linq.Enumerable.Count(System.Linq.Enumerable.Cast<FileRow>(window.ResultsGrid.Items), r => r.IsFolder) == 1, "Browse shows folder and file entries");
+                Check(window.ResultsGrid.Items.Cast<FileRow>().Count(r => r.IsFolder) == 1, "Browse shows folder and file entries");
                 window.NamesTab.IsChecked = true;
                 Check(window.NamesList.FontSize == 14, "Compact names-only text size");
                 window.NamesList.SelectAll();
