@@ -20,8 +20,8 @@ static class Program
         // Shutdown is explicit because the window may hide to the tray without the app ending.
         var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
         var root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "FindMyDamnFile");
-        var dataDirectory = Array.IndexOf(args, "--data-dir");
-        if (dataDirectory >= 0 && dataDirectory + 1 < args.Length) root = Path.GetFullPath(args[dataDirectory + 1]);
+        var dataDirArgument = Array.IndexOf(args, "--data-dir");
+        if (dataDirArgument >= 0 && dataDirArgument + 1 < args.Length) root = Path.GetFullPath(args[dataDirArgument + 1]);
         // The mutex and event names are keyed per user and per data directory, so separate
         // --data-dir profiles can run side by side. The path is upper-cased before hashing so case
         // variants of one path share an instance; only 12 hex characters of the hash are kept.
