@@ -230,7 +230,7 @@ internal sealed class IndexStore
                 var match = matchesStored[0];
                 var before = match.l.Relative == "." ? @"X:\" : @"X:\" + match.l.Relative;
                 var child = @"X:\" + r[2];
-                var name = Path.GetRelativePath(before, child);
+                var relName = Path.GetRelativePath(before, child);
                 results.Add(new FileRow
                 {
                     Name = r[3],
@@ -238,7 +238,7 @@ internal sealed class IndexStore
                     Bytes = long.Parse(r[5]),
                     ModifiedUtc = modified,
                     Location = match.l.Label,
-                    FullPath = Path.GetFullPath(Path.Combine(match.root ?? match.l.LastRoot, name)),
+                    FullPath = Path.GetFullPath(Path.Combine(match.root ?? match.l.LastRoot, relName)),
                     Online = match.root != null
                 });
             }
