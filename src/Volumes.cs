@@ -28,7 +28,7 @@ internal static class Volumes{
   foreach(var mount in candidates){ if(Path.IsPathRooted(relative))continue;
    // Relative paths that are rooted or climb with ".." are rejected so a location cannot resolve
    // outside its volume.
-   if(string.Join('\\',relative.Split('\\','/')).Split('\\').Any(part=>part=="..")) continue;
+   if(relative.Split('\\','/').Any(part=>part=="..")) continue;
    // Unreadable mounts are skipped and the next mount point is tried; the first existing directory
    // wins.
    try{var c=LocalFiles.Validate(Path.GetFullPath(Path.Combine(mount,relative))); if(Directory.Exists(c))return c;}catch(Exception ex) when(ex is IOException or UnauthorizedAccessException){}
